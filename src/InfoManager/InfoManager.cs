@@ -467,7 +467,7 @@ namespace ValleTra.InfoManager
 				ShellAPIs.SHGetMalloc(out pMalloc);
 				IMalloc iMalloc = null;
 				Type tyMalloc = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				Object oMalloc = Marshal.GetTypedObjectForIUnknown(pMalloc, tyMalloc);
+				Object oMalloc = Marshal.GetObjectForIUnknown(pMalloc);
 				iMalloc = oMalloc as IMalloc;		
 				
 				pNew = iMalloc.Alloc((uint)(withEnd ? idSize + 2 : idSize));
@@ -496,7 +496,7 @@ namespace ValleTra.InfoManager
 				ShellAPIs.SHGetMalloc(out pMalloc);
 				IMalloc iMalloc = null;
 				Type tyMalloc = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				Object oMalloc = Marshal.GetTypedObjectForIUnknown(pMalloc, tyMalloc);
+				Object oMalloc = Marshal.GetObjectForIUnknown(pMalloc);
 				iMalloc = oMalloc as IMalloc;		
 				
 				pNew = iMalloc.Alloc((uint)idSize + 2);
@@ -536,7 +536,7 @@ namespace ValleTra.InfoManager
 				ShellAPIs.SHGetMalloc(out pMalloc);
 				IMalloc iMalloc = null;
 				Type tyMalloc = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				Object oMalloc = Marshal.GetTypedObjectForIUnknown(pMalloc, tyMalloc);
+				Object oMalloc = Marshal.GetObjectForIUnknown(pMalloc);
 				iMalloc = oMalloc as IMalloc;		
 				
 				pNew = iMalloc.Alloc((uint)byteSize + 2);
@@ -599,7 +599,7 @@ namespace ValleTra.InfoManager
 				ShellAPIs.SHGetMalloc(out pMalloc);
 				IMalloc iMalloc = null;
 				Type tyMalloc = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				Object oMalloc = Marshal.GetTypedObjectForIUnknown(pMalloc, tyMalloc);
+				Object oMalloc = Marshal.GetObjectForIUnknown(pMalloc);
 				iMalloc = oMalloc as IMalloc;		
 				
 				retIntPtr = iMalloc.Alloc((uint)pNew.GetLength(0));

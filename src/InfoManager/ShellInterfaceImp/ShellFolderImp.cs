@@ -171,7 +171,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 				
 				IntPtr iDeskTopFolderPtr;
 				ShellAPIs.SHGetDesktopFolder(out iDeskTopFolderPtr);
-				iDeskTopFolder = Marshal.GetTypedObjectForIUnknown(iDeskTopFolderPtr, typeof(IShellFolder)) as IShellFolder;
+				iDeskTopFolder = Marshal.GetObjectForIUnknown(iDeskTopFolderPtr) as IShellFolder;
 				// Free PIDL
 				Marshal.FreeCoTaskMem(pidl);
 			}
@@ -182,8 +182,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			IntPtr rootFolderPtr;
 			Guid iidShellFolder = new Guid("000214E6-0000-0000-C000-000000000046");
 			iDeskTopFolder.BindToObject(pidl, IntPtr.Zero, ref iidShellFolder, out rootFolderPtr);
-			IShellFolder myComputerFolder =  Marshal.GetTypedObjectForIUnknown(rootFolderPtr,
-				typeof(IShellFolder)) as IShellFolder;
+			IShellFolder myComputerFolder =  Marshal.GetObjectForIUnknown(rootFolderPtr) as IShellFolder;
 
 
 			// Free PIDL
@@ -191,7 +190,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 			// find info drive pidl
 			myComputerFolder.EnumObjects(IntPtr.Zero, ShellAPIs.SHCONTF.FOLDERS, out pEnum);
-			infoDriveEnumList = Marshal.GetTypedObjectForIUnknown(pEnum, typeof(IEnumIDList)) as IEnumIDList;
+			infoDriveEnumList = Marshal.GetObjectForIUnknown(pEnum) as IEnumIDList;
 			
 			ShellAPIs.STRRET strRet = new ShellAPIs.STRRET();
 			strRet.uType = ShellAPIs.STRRET_TYPE.STRRET_WSTR;
@@ -241,7 +240,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			}
 
 			// get a instance of this shell object
-			IShellFolder driveFolder =  Marshal.GetTypedObjectForIUnknown(driveFolderPtr,typeof(IShellFolder)) as IShellFolder;
+			IShellFolder driveFolder =  Marshal.GetObjectForIUnknown(driveFolderPtr) as IShellFolder;
 			Marshal.AddRef(driveFolderPtr);
 			if ( driveFolder == null) 
 			{	
@@ -418,7 +417,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 				IMalloc iMalloc;
 				Type type = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				object obj = Marshal.GetTypedObjectForIUnknown(pidl, type);
+				object obj = Marshal.GetObjectForIUnknown(pidl);
 				iMalloc = obj as IMalloc;
 
 				// Memory comes from the shell allocator, so the caller frees it with that
@@ -456,7 +455,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 				IMalloc iMalloc;
 				Type type = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				object obj = Marshal.GetTypedObjectForIUnknown(pidl, type);
+				object obj = Marshal.GetObjectForIUnknown(pidl);
 				iMalloc = obj as IMalloc;
 
 				pTemp = iMalloc.Alloc((uint)infoIdLength + 2);
@@ -498,7 +497,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 				IMalloc iMalloc;
 				Type type = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				object obj = Marshal.GetTypedObjectForIUnknown(pidl, type);
+				object obj = Marshal.GetObjectForIUnknown(pidl);
 				iMalloc = obj as IMalloc;
 
 				pTemp = iMalloc.Alloc((uint)pidlLength + 2);
@@ -576,7 +575,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 				IMalloc iMalloc;
 				Type type = Type.GetType("ValleTra.WinShell.COMInterfaces.IMalloc");
-				object obj = Marshal.GetTypedObjectForIUnknown(pidl, type);
+				object obj = Marshal.GetObjectForIUnknown(pidl);
 				iMalloc = obj as IMalloc;
 
 				pTemp = iMalloc.Alloc((uint)fullPIDL.GetLength(0));

@@ -242,7 +242,7 @@ namespace ValleTra.InfoManager
 		{	
 			Data.Update(bUI);
 			// Unlike CreateData, this assigns the raw ResExplorer type without ORing in InfoItem.
-			nNodeType=ResExplorer.ObjectType(Data.Path);
+			nNodeType=(InfoNodeType)(byte)ResExplorer.ObjectType(Data.Path);
 		}
 		#endregion
 		#region property

@@ -8,7 +8,7 @@ namespace ValleTra.InfoManager
 	/// the type of node in the InfoSpace
 	/// InfoRoot InfoFolder InfoItemFolder InfoItemFile and InfoItem must be defined in one byte because of they will be used as part of ID value
 	/// </summary>
-	[Serializable]
+	[Serializable, Flags]
 	public enum InfoNodeType:byte{
 		/// <summary>
 		/// Values are bit patterns combined with | and tested with &amp;: InfoItem (0x01) ORed with
@@ -16,24 +16,22 @@ namespace ValleTra.InfoManager
 		/// also matches InfoRoot (0x0A).
 		/// </summary>
 		Unknown	 = 0x00,
+		InfoNode = 0x00,
 		InfoRoot = 0x0A,	
 		InfoFolder = 0x02,
 		InfoItemFolder = 0x21,
 		InfoItemFile = 0x11,
 		InfoItem = 0x01,
 		ResFolder = 0x04,
-		ResFile = 0x10
-	};
-
-	[Serializable]
-	public enum ObjectVerb:int{
-		edit,
-		explore,
-		find,
-		open,
-		print,
-		properties=6,
-		openwith
+		Invalid = 0x04,
+		ResFile = 0x10,
+		Item = 0x01,
+		Folder = 0x02,
+		FOLDER = 0x02,
+		DropInfo = 0x02,
+		File = 0x10,
+		Container = 0x20,
+		Link = 0x40
 	};
 
 	/// <summary>

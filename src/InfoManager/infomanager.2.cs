@@ -17,16 +17,6 @@ using TYMED = System.Runtime.InteropServices.ComTypes.TYMED;
 
 namespace ValleTra.InfoManager 
 {
-	/// <summary>
-	/// InfoItem and InfoFolder are low bits; compound values add higher bits, e.g. InfoRoot 0x0A =
-	/// InfoFolder 0x02 | 0x08, InfoItemFile 0x11 = InfoItem | 0x10, InfoItemFolder 0x21 = InfoItem
-	/// | 0x20.
-	/// </summary>
-	[Flags]
-	public enum InfoNodeType :byte{InfoNode=0, InfoItem=0x01, InfoFolder=0x02, Invalid=0x04,
-									InfoRoot=0x0A, InfoItemFile=0x11,
-									InfoItemFolder=0x21 };
-
 	public enum NodeState{Normal, ShallowDeleted,  DeepDeleted, ShallowCut, DeepCut }
 	public enum InfoEventType:uint {InfoNodeIDChanged=1, InfoNodeTypeChanged, InfoItemDataUpdated, InfoItemDataMissing,
 										InfoNodeNameChanged, InfoNodeDeleted, InfoFolderContentChanged, InfoNodeCreated};
@@ -76,7 +66,21 @@ namespace ValleTra.InfoManager
 		IDM_RMT_EDT_TRANSACTION_SHALLOW_DELETE = 7,
 		IDM_RMT_EDT_TRANSACTION_CREATE_INFOFILE = 8,
 		IDM_RMT_EDT_TRANSACTION_CREATE_INFOFOLDER = 9,
-		IDM_RMT_OPEN = 10
+		IDM_RMT_OPEN = 10,
+		OpenTask = IDM_RMT_CONTREL_OPEN,
+		Tiles = IDM_RMT_VIEWMODE_TILES,
+		SmallIcon = IDM_RMT_VIEWMODE_ICONS,
+		List = IDM_RMT_VIEWMODE_LIST,
+		View = IDM_RMT_VIEWMODE_DETAILS,
+		Refresh = IDM_RMT_VIEW_REFRESH,
+		Paste = IDM_RMT_DATATRANS_PASTE,
+		AddFolder = IDM_RMT_COMBO_CREATEFOLDER,
+		MarkedDataCopy = IDM_RMT_DATATRANS_COPY,
+		Delete = IDM_RMT_SPACEREL_DELETE,
+		Rename = IDM_RMT_SPACEREL_RENAME,
+		Register = IDM_RMT_REG_INFOTREE,
+		Import = IDM_RMT_IMP_INFOTREE,
+		Export = IDM_RMT_EXP_INFOTREE
 	}
 
 	#region RMTasks class
@@ -645,7 +649,7 @@ namespace ValleTra.InfoManager
 				case (uint)RMTaskID.IDM_RMT_SYNC_VIEW: // Sync
 					// ptr is assigned but not read; the sync itself is SyncRoot followed by
 					// reloading the view and re-sorting.
-					IntPtr ptr = iShellFolder.FullPIDL;;
+					byte[] ptr = iShellFolder.FullPIDL;;
 					bool bRefreshed;
 					iShellFolder.SyncRoot(out bRefreshed);
 					iShellFolder.iShellView.LoadInfoFolderContent();

@@ -11,6 +11,7 @@ using System.Drawing;
 using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Collections.Generic;
+using ObjectData = ValleTra.InfoManager.InfoContent;
 
 namespace ValleTra.InfoManager.ShellInterfaceImp
 {

@@ -7,6 +7,7 @@ using ValleTra.WinShell;
 using static ValleTra.WinShell.ShellAPIs;
 using ValleTra.WinShell.COMInterfaces;
 using IDataObject = ValleTra.WinShell.COMInterfaces.IDataObject;
+using IDropTarget = ValleTra.WinShell.COMInterfaces.IDropTarget;
 
 
 namespace ValleTra.InfoManager.ShellInterfaceImp

@@ -8,6 +8,7 @@ using System.Security.Permissions;
 
 using static ValleTra.WinShell.ShellAPIs;
 using ValleTra.WinShell.COMInterfaces;
+using IDropTarget = ValleTra.WinShell.COMInterfaces.IDropTarget;
 using ValleTra.Properties;
 
 
@@ -776,7 +777,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
             // Invalidate PIDL stored in shellFolder object, 
             // since underlying filesystem may have changed in the meantime.
             // Expensive, but rare operation anyway.
-            IntPtr temp = iShellFolder.FullPIDL;
+            byte[] temp = iShellFolder.FullPIDL;
 
             bool isSync;
             iShellFolder.SyncRoot(out isSync);

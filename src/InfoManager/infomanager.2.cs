@@ -442,13 +442,14 @@ namespace ValleTra.InfoManager
 				if(subtree == null)
 					return null;
 						   
-				// Unlike Paste, this loop indexes forward while MoveTo may shrink subtree, so the
-				// result depends on whether MoveTo removes the moved node from subtree.
-				for(i=0;i<subtree.Count;i++)
+				// As in Paste: MoveTo removes the moved node from subtree, so always take the first.
+				while(subtree.Count > 0)
 				{
-					res = subtree[i].MoveTo(parent);
+					res = subtree[0].MoveTo(parent);
 					if(res != null)
 						arr.Add(res);
+					else
+						subtree.Remove(subtree[0]);
 				}
 			}
 

@@ -325,7 +325,9 @@ namespace ValleTra.InfoManager
 
 		public void SyncTreeReceive()
 		{
-			szFileName = ShellFolderImp.GetDeskTopTarget();
+			// an .ivs hook-up keeps its own file; the others follow the registry Target
+			if (tHookUp != HookUpType.FileSysFile)
+				szFileName = ShellFolderImp.GetDeskTopTarget();
 			RestoreInfoTree();
 
 			if(CurrentView != null)

@@ -72,7 +72,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
                         }
                         // Copies the string into a temporary unmanaged block. The loop below
                         // copies that block into the caller's buffer byte by byte.
-                        iconHandle = Marshal.StringToHGlobalAuto(iconName);
+                        iconHandle = Marshal.StringToHGlobalUni(iconName);
                         byte b = Marshal.ReadByte(iconHandle);
                         int loop = 0;
                         for (; ; )
@@ -112,7 +112,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
                         {
                             return COMErrors.E_FAIL;
                         }
-                        iconHandle = Marshal.StringToHGlobalAuto(iconPath);
+                        iconHandle = Marshal.StringToHGlobalUni(iconPath);
                         byte b = Marshal.ReadByte(iconHandle);
                         int loop = 0;
                         for (; ; )

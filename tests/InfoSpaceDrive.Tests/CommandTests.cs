@@ -1,0 +1,281 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using ValleTra.InfoManager;
+using ValleTra.InfoManager.ShellInterfaceImp;
+using ValleTra.WinShell;
+using ValleTra.WinShell.COMInterfaces;
+using Win32Stub;
+using Xunit;
+using ComTypes = System.Runtime.InteropServices.ComTypes;
+using IDataObject = ValleTra.WinShell.COMInterfaces.IDataObject;
+using IDropTarget = ValleTra.WinShell.COMInterfaces.IDropTarget;
+
+namespace InfoSpaceDrive.Tests
+{
+	public class CommandTests
+	{
+		static string Dir
+		{
+			get { return ShellFolderTests.Dir; }
+		}
+
+		static string NewFile(string name)
+		{
+			return ShellFolderTests.NewFile(name);
+		}
+
+		static IContextMenu Menu(ShellFolderImp folder, params InfoNode[] nodes)
+		{
+			return new IContextMenuImp(folder, nodes.Length == 0 ? null : nodes, IntPtr.Zero);
+		}
+
+		static uint Verb(IContextMenu menu, string verb)
+		{
+			IntPtr p = Marshal.StringToHGlobalAuto(verb);
+			try
+			{
+				return Host.Invoke(menu, p);
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(p);
+			}
+		}
+
+		static uint Offset(IContextMenu menu, RMTaskID id)
+		{
+			return Host.Invoke(menu, (IntPtr)(uint)id);
+		}
+
+		static InfoFolder Saved(string ivs)
+		{
+			InfoTreeManager tm = new InfoTreeManager(ivs);
+			tm.RestoreInfoTree();
+			return tm.Root;
+		}
+
+		static ShellFolderImp Shown(string ivs)
+		{
+			ShellFolderImp folder = Host.Open(Win32.PidlOf(ivs));
+			TestBrowser.Show(folder);
+			return folder;
+		}
+
+		static string[] ViewNames(ShellFolderImp folder)
+		{
+			return Host.Run(() => ShellFolderTests.ViewNames(folder));
+		}
+
+		[Fact]
+		public void CreateAddsNewFolderThenNewFolder0AndSaves()
+		{
+			string ivs = Host.NewTree(Dir);
+			ShellFolderImp root = Shown(ivs);
+			Assert.Equal(0u, Verb(Menu(root), "create"));
+			Assert.Equal(0u, Offset(Menu(root), RMTaskID.AddFolder));
+			InfoFolder saved = Saved(ivs);
+			Assert.NotNull(saved.SubFolders["New Folder"]);
+			Assert.NotNull(saved.SubFolders["New Folder0"]);
+			Assert.Contains("New Folder0", ViewNames(root));
+		}
+
+		[Fact]
+		public void CreateIsRefusedAtMaxLevelWhenUnregistered()
+		{
+			ShellFolderImp root = Host.Open(Win32.PidlOf(Host.NewTree(Dir)));
+			InfoFolder b = (InfoFolder)((InfoFolder)root.infoFolder.SubFolders["A"]).SubFolders["B"];
+			Assert.Equal(InfoTreeManager.MaxLevel, b.Level);
+			int dialogs = Host.Dialogs.Count;
+			Verb(Menu(new ShellFolderImp(b)), "create");
+			Assert.Equal(0, b.SubFolders.Count);
+			Assert.Equal(dialogs + 1, Host.Dialogs.Count);
+		}
+
+		[Fact]
+		public void DeleteRemovesTheNodesAndSaves()
+		{
+			string ivs = Host.NewTree(Dir, NewFile("del.txt"));
+			ShellFolderImp root = Shown(ivs);
+			InfoFolder r = root.infoFolder;
+			Assert.Equal(0u, Offset(Menu(root, r.SubFolders["A"], r.InfoItems["del.txt"]), RMTaskID.Delete));
+			Assert.Equal(new[] { "C" }, ViewNames(root));
+			InfoFolder saved = Saved(ivs);
+			Assert.Null(saved.SubFolders["A"]);
+			Assert.Equal(0, saved.InfoItems.Count);
+		}
+
+		[Fact]
+		public void RenameSavesAndRefusesADuplicate()
+		{
+			string ivs = Host.NewTree(Dir);
+			ShellFolderImp root = Shown(ivs);
+			InfoNode a = root.infoFolder.SubFolders["A"];
+			Assert.True(Host.Run(() => root.iShellView.RMT_EDT_Rename(a, "Z")));
+			Assert.False(Host.Run(() => root.iShellView.RMT_EDT_Rename(a, "C")));
+			InfoFolder saved = Saved(ivs);
+			Assert.NotNull(saved.SubFolders["Z"]);
+			Assert.Null(saved.SubFolders["A"]);
+		}
+
+		[Fact]
+		public void OpenRunsTheTargetButNotAMissingOne()
+		{
+			string present = NewFile("open.txt"), missing = NewFile("gone.txt");
+			ShellFolderImp root = Shown(Host.NewTree(Dir, present, missing));
+			File.Delete(missing);
+			StringWriter output = new StringWriter();
+			TextWriter stdout = Console.Out;
+			Console.SetOut(output);
+			try
+			{
+				Verb(Menu(root, root.infoFolder.InfoItems["open.txt"]), "open");
+				Verb(Menu(root, root.infoFolder.InfoItems["gone.txt"]), "open");
+			}
+			finally
+			{
+				Console.SetOut(stdout);
+			}
+			Assert.Contains(present, output.ToString());
+			Assert.DoesNotContain(missing, output.ToString());
+		}
+
+		[Fact]
+		public void ViewModesFollowTheMenuBarAndTheBackgroundMenu()
+		{
+			ShellFolderImp root = Shown(Host.NewTree(Dir));
+			Host.Run(() => ShellAPIs.SendMessageLong(root.iShellView.Handle, ShellAPIs.WM.COMMAND, 0x702B, 0));
+			Assert.Equal(View.List, Host.Run(() => root.iShellView.ListView.View));
+			Offset(Menu(root), RMTaskID.Tiles);
+			Assert.Equal(View.Tile, Host.Run(() => root.iShellView.ListView.View));
+		}
+
+		[Fact]
+		public void CopyThenPasteIntoAnotherFolderCopiesTheSubtree()
+		{
+			string file = NewFile("copy.txt");
+			string ivs = Host.NewTree(Dir, file);
+			ShellFolderImp root = Shown(ivs);
+			InfoFolder r = root.infoFolder;
+			Assert.Equal(0u, Offset(Menu(root, r.SubFolders["A"], r.InfoItems["copy.txt"]), RMTaskID.MarkedDataCopy));
+			Assert.Equal(0u, Offset(Menu(root, r.SubFolders["C"]), RMTaskID.Paste));
+			InfoFolder saved = Saved(ivs);
+			InfoFolder c = (InfoFolder)saved.SubFolders["C"];
+			Assert.NotNull(((InfoFolder)c.SubFolders["A"]).SubFolders["B"]);
+			Assert.Equal(file, ((InfoItem)c.InfoItems["copy.txt"]).Data.Path);
+			Assert.NotNull(saved.SubFolders["A"]);
+			Assert.NotNull(saved.InfoItems["copy.txt"]);
+		}
+
+		[Fact]
+		public void PasteOfCopiedFilesAddsLinkedItems()
+		{
+			string f1 = NewFile("p1.txt"), f2 = NewFile("p2.txt");
+			string ivs = Host.NewTree(Dir);
+			ShellFolderImp root = Shown(ivs);
+			Host.Run(() => Clipboard.SetData(DataFormats.FileDrop, new[] { f1, f2 }));
+			// Mono's X11 clipboard takes a moment before it gives the new data back
+			for (int i = 0; i < 40 && Host.Run(() => Clipboard.GetData(DataFormats.FileDrop)) == null; i++)
+				System.Threading.Thread.Sleep(50);
+			Assert.Equal(0u, Offset(Menu(root), RMTaskID.Paste));
+			InfoFolder saved = Saved(ivs);
+			Assert.Equal(f1, ((InfoItem)saved.InfoItems["p1.txt"]).Data.Path);
+			Assert.Equal(f2, ((InfoItem)saved.InfoItems["p2.txt"]).Data.Path);
+			Assert.Contains("p2.txt", ViewNames(root));
+		}
+
+		[Fact]
+		public void ItemsOfTheDriveDroppedOnAFolderMoveIntoIt()
+		{
+			string ivs = Host.NewTree(Dir, NewFile("m1.txt"), NewFile("m2.txt"));
+			ShellFolderImp root = Host.Open(Win32.PidlOf(ivs));
+			InfoFolder r = root.infoFolder;
+			IntPtr data = Marshal.GetComInterfaceForObject(new IDataObjectImp(r, new[] { r.InfoItems["m1.txt"], r.InfoItems["m2.txt"] }), typeof(IDataObject));
+			Guid iid = ShellGUIDs.IID_IDropTarget;
+			IntPtr ppv;
+			((IShellFolder)root).GetUIObjectOf(IntPtr.Zero, 1, new[] { ShellFolderImp.GetPIDLFromInfoNode(r.SubFolders["C"]) }, ref iid, IntPtr.Zero, out ppv);
+			IDropTarget target = (IDropTarget)Marshal.GetObjectForIUnknown(ppv);
+			DragDropEffects effect = DragDropEffects.Move;
+			Host.Run(() => target.DragDrop(data, 0, new ShellAPIs.POINT(), ref effect));
+			InfoFolder c = (InfoFolder)Saved(ivs).SubFolders["C"];
+			Assert.NotNull(c.InfoItems["m1.txt"]);
+			Assert.NotNull(c.InfoItems["m2.txt"]);
+		}
+
+		[Fact]
+		public void TheDataObjectDescribesAndGivesTheFile()
+		{
+			string file = NewFile("fc.txt");
+			File.WriteAllText(file, "contents");
+			ShellFolderImp root = Host.Open(Win32.PidlOf(Host.NewTree(Dir, file)));
+			IDataObject data = new IDataObjectImp(root.infoFolder, new[] { root.infoFolder.InfoItems["fc.txt"] });
+			ComTypes.FORMATETC format = new ComTypes.FORMATETC();
+			format.cfFormat = (short)IDataObjectImp.iCFFileDescriptorA;
+			format.dwAspect = ComTypes.DVASPECT.DVASPECT_CONTENT;
+			format.lindex = -1;
+			format.tymed = ComTypes.TYMED.TYMED_HGLOBAL;
+			ComTypes.STGMEDIUM medium;
+			Assert.Equal(0u, data.GetData(ref format, out medium));
+			Assert.Equal("fc.txt", IDataObjectImp.UnPackFGDPtr(medium.unionmember)[0].cFileName);
+
+			format.cfFormat = (short)IDataObjectImp.iCFFileContents;
+			format.lindex = 0;
+			format.tymed = ComTypes.TYMED.TYMED_ISTREAM;
+			Assert.Equal(0u, data.GetData(ref format, out medium));
+			ComTypes.IStream stream = (ComTypes.IStream)Marshal.GetObjectForIUnknown(medium.unionmember);
+			byte[] buffer = new byte[64];
+			IntPtr read = Marshal.AllocHGlobal(4);
+			stream.Read(buffer, buffer.Length, read);
+			Assert.Equal("contents", Encoding.ASCII.GetString(buffer, 0, Marshal.ReadInt32(read)));
+			Marshal.FreeHGlobal(read);
+		}
+
+		[Fact]
+		public void AWrongKeyIsRefusedAndHelpShowsTheRegistrationDialog()
+		{
+			Assert.False(InfoTreeManager.Register("user", "ABCDE-12345-FGHIJ-67890-00000"));
+			Assert.False(InfoTreeManager.Registered());
+			Assert.Equal("", InfoTreeManager.RegKey);
+			ShellFolderImp root = Shown(Host.NewTree(Dir));
+			Host.Run(() => ShellAPIs.SendMessageLong(root.iShellView.Handle, ShellAPIs.WM.COMMAND, 10, 0));
+			Assert.Equal("RegBox", Host.Dialogs[Host.Dialogs.Count - 1]);
+		}
+
+		[Fact]
+		public void AnExportedTreeImportsWithItsFoldersAndItems()
+		{
+			string ivs = Host.NewTree(Dir, NewFile("x1.txt"));
+			Host.Target = ivs;
+			ShellFolderImp root = Host.Open(Win32.PidlOf(ivs));
+			InfoTreeManager tree = ShellFolderImp.infoTrees[root.infoFolder.Root.ID];
+			string exported = Path.Combine(Dir, Guid.NewGuid().ToString("N") + ".ivs");
+			tree.ExportFile(exported);
+			Assert.Equal(ivs, tree.FileName);
+			tree.Root.CreateFolder("Later");
+			tree.SaveInfoTree();
+
+			Assert.True(Host.Run(() => tree.ImportFile(exported)));
+			Assert.Equal(exported, Registry.ClassesRoot.OpenSubKey(@"CLSID\{" + typeof(ShellFolderImp).GUID + @"}\Settings\InfoSpaceDrive").GetValue("Target"));
+			Assert.NotNull(((InfoFolder)tree.Root.SubFolders["A"]).SubFolders["B"]);
+			Assert.NotNull(tree.Root.InfoItems["x1.txt"]);
+			Assert.Null(tree.Root.SubFolders["Later"]);
+		}
+
+		[Fact]
+		public void ARefreshOfASecondViewShowsAFolderCreatedInTheFirst()
+		{
+			Host.Target = Host.NewTree(Dir);
+			IntPtr hookUp = Win32.PidlOf(Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName);
+			ShellFolderImp first = Host.Open(hookUp);
+			TestBrowser.Show(first);
+			ShellFolderImp second = Host.Open(hookUp);
+			TestBrowser browser = TestBrowser.Show(second);
+			Verb(Menu(first), "create");
+			Host.Run(() => browser.View.Refresh());
+			Assert.Contains("New Folder", ViewNames(second));
+		}
+	}
+}

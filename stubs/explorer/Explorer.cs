@@ -14,6 +14,7 @@ using ValleTra.WinShell;
 using ValleTra.WinShell.COMInterfaces;
 using Win32Stub;
 using ComDataObject = ValleTra.WinShell.COMInterfaces.IDataObject;
+using ComDropTarget = ValleTra.WinShell.COMInterfaces.IDropTarget;
 
 namespace InfoSpaceExplorer
 {
@@ -145,6 +146,7 @@ namespace InfoSpaceExplorer
             tree.AfterSelect += (o, e) => { if (e.Action != TreeViewAction.Unknown) Browse((byte[])e.Node.Tag); };
             tree.NodeMouseClick += (o, e) => { if (e.Button == MouseButtons.Right && e.Node.Parent == null) DriveMenu(tree.PointToScreen(e.Location)); };
             address.KeyPress += (o, e) => { if (e.KeyChar == '\r') { e.Handled = true; GoTo(address.Text.Trim()); } };
+            tree.HandleCreated += (o, e) => ShellAPIs.RegisterDragDrop(tree.Handle, new TreeDrop(this));
             files.KeyDown += (o, e) => { if (e.Control && e.KeyCode == Keys.C) CopyFiles(); };
             files.ItemDrag += (o, e) => files.DoDragDrop(new DataObject(DataFormats.FileDrop, SelectedFiles()), DragDropEffects.Copy | DragDropEffects.Link);
             files.DragEnter += (o, e) => e.Effect = Win32.ComDataOf(e.Data) != null ? DragDropEffects.Copy : DragDropEffects.None;
@@ -214,6 +216,23 @@ namespace InfoSpaceExplorer
             uint hr = root.BindToObject(p, IntPtr.Zero, ref iid, out IntPtr ppv);
             Marshal.FreeCoTaskMem(p);
             return hr == 0 && ppv != IntPtr.Zero ? Com<IShellFolder>(ppv) : null;
+        }
+
+        // The drop target of the folder under a screen point in the tree pane (the drive itself takes drops in its view).
+        internal ComDropTarget DropTargetAt(ShellAPIs.POINT pt)
+        {
+            TreeNode node = tree.GetNodeAt(tree.PointToClient(new Point(pt.x, pt.y)));
+            byte[] ids = node == null ? null : (byte[])node.Tag;
+            if (ids == null || ids.Length == 0) return null;
+            int last = 0;
+            for (int cb; last + (cb = BitConverter.ToUInt16(ids, last)) < ids.Length; last += cb) { }
+            IShellFolder parent = Bind(ids.Take(last).ToArray());
+            IntPtr child = Pidl(ids.Skip(last).ToArray());
+            Guid iid = ShellGUIDs.IID_IDropTarget;
+            IntPtr p = IntPtr.Zero;
+            uint hr = parent == null ? 1 : parent.GetUIObjectOf(Handle, 1, new[] { child }, ref iid, IntPtr.Zero, out p);
+            Marshal.FreeCoTaskMem(child);
+            return hr == 0 && p != IntPtr.Zero ? Com<ComDropTarget>(p) : null;
         }
 
         internal void Browse(byte[] below)
@@ -579,5 +598,25 @@ namespace InfoSpaceExplorer
         public int QueryActiveShellView(out IShellView ppshv) { ppshv = null; return E_NOTIMPL; }
         public int OnViewWindowActive(IShellView pshv) => E_NOTIMPL;
         public int SetToolbarItems(IntPtr lpButtons, uint nButtons, uint uFlags) => E_NOTIMPL;
+    }
+
+    // The folder tree pane as a drop target: a drop on a folder goes to that folder's own drop target, as in Explorer's tree.
+    class TreeDrop : ComDropTarget
+    {
+        readonly Browser browser;
+
+        internal TreeDrop(Browser browser) { this.browser = browser; }
+
+        public int DragEnter(IntPtr pDataObj, ShellAPIs.MK grfKeyState, ShellAPIs.POINT pt, ref DragDropEffects pdwEffect) => 0;
+        public int DragOver(ShellAPIs.MK grfKeyState, ShellAPIs.POINT pt, ref DragDropEffects pdwEffect) => 0;
+        public int DragLeave() => 0;
+
+        public int DragDrop(IntPtr pDataObj, ShellAPIs.MK grfKeyState, ShellAPIs.POINT pt, ref DragDropEffects pdwEffect)
+        {
+            ComDropTarget target = browser.DropTargetAt(pt);
+            if (target == null) { pdwEffect = DragDropEffects.None; return 0; }
+            target.DragEnter(pDataObj, grfKeyState, pt, ref pdwEffect);
+            return target.DragDrop(pDataObj, grfKeyState, pt, ref pdwEffect);
+        }
     }
 }

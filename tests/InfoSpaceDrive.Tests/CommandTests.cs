@@ -177,10 +177,10 @@ namespace InfoSpaceDrive.Tests
 			string ivs = Host.NewTree(Dir);
 			ShellFolderImp root = Shown(ivs);
 			Host.Run(() => Clipboard.SetData(DataFormats.FileDrop, new[] { f1, f2 }));
-			// Mono's X11 clipboard takes a moment before it gives the new data back
-			for (int i = 0; i < 40 && Host.Run(() => Clipboard.GetData(DataFormats.FileDrop)) == null; i++)
-				System.Threading.Thread.Sleep(50);
-			Assert.Equal(0u, Offset(Menu(root), RMTaskID.Paste));
+			// Mono's X11 clipboard now and then misses its own reply (another thread's message loop takes
+			// the X event) and gives no data: the paste then adds nothing, and is tried again as a user would
+			for (int i = 0; i < 5 && root.infoFolder.InfoItems.Count == 0; i++)
+				Assert.Equal(0u, Offset(Menu(root), RMTaskID.Paste));
 			InfoFolder saved = Saved(ivs);
 			Assert.Equal(f1, ((InfoItem)saved.InfoItems["p1.txt"]).Data.Path);
 			Assert.Equal(f2, ((InfoItem)saved.InfoItems["p2.txt"]).Data.Path);

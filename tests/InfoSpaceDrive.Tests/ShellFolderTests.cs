@@ -86,6 +86,27 @@ namespace InfoSpaceDrive.Tests
 		}
 
 		[Fact]
+		public void FolderIconsComeThroughIExtractIcon()
+		{
+			IShellFolder root = Host.Open(Win32.PidlOf(Host.NewTree(Dir)));
+			Guid iid = ShellGUIDs.IID_IExtractIcon;
+			IntPtr ppv;
+			Assert.Equal(0u, root.GetUIObjectOf(IntPtr.Zero, 1, new[] { Children(root, ShellAPIs.SHCONTF.FOLDERS)[0] }, ref iid, IntPtr.Zero, out ppv));
+			IExtractIcon icon = (IExtractIcon)Marshal.GetObjectForIUnknown(ppv);
+			IntPtr file = Marshal.AllocCoTaskMem(2 * ShellAPIs.MAX_PATH);
+			int index;
+			ExtractIconFlags flags;
+			Assert.Equal(0u, icon.GetIconLocation(ExtractIconOptions.GIL_OPENICON, file, ShellAPIs.MAX_PATH, out index, out flags));
+			Assert.Equal(ExtractIconFlags.GIL_NOTFILENAME, flags);
+			string location = Marshal.PtrToStringUni(file);
+			Marshal.FreeCoTaskMem(file);
+			Assert.StartsWith("ValleTra1", location);
+			System.Drawing.Icon large = null, small = null;
+			Assert.Equal(0u, icon.Extract(location, (uint)index, ref large, ref small, 0));
+			Assert.Equal(16, small.Width);
+		}
+
+		[Fact]
 		public void SetNameOfRenamesAndSaves()
 		{
 			string ivs = Host.NewTree(Dir);

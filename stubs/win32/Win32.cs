@@ -71,7 +71,7 @@ namespace Win32Stub
                     case "GetMenuItemInfoW": return B(GetMenuItemInfo(p(0), (uint)n(1), n(2) != 0, p(3)));
                     case "SetMenuDefaultItem": return B(SetMenuDefaultItem(p(0), (uint)n(1), n(2) != 0));
                     case "SetMenuItemBitmaps": return B(Find(p(0), (uint)n(1), (n(2) & 0x400) != 0) != null);
-                    case "TrackPopupMenuEx": case "TrackPopupMenu": return (IntPtr)Track(p(0), (uint)n(1), n(2), n(3), p(4));
+                    case "TrackPopupMenuEx": return (IntPtr)Track(p(0), (uint)n(1), n(2), n(3), p(4));
                     default: return Shell(fn, p, n, s);
                 }
             }
@@ -324,7 +324,7 @@ namespace Win32Stub
         static bool Inside(ToolStripDropDown d) => d.Visible && (d.Bounds.Contains(Control.MousePosition) ||
             d.Items.OfType<ToolStripMenuItem>().Any(i => i.HasDropDownItems && Inside(i.DropDown)));
 
-        // TrackPopupMenu(Ex): shows the menu at the point until it closes; TPM_RETURNCMD gives the chosen id,
+        // TrackPopupMenuEx: shows the menu at the point until it closes; TPM_RETURNCMD gives the chosen id,
         // otherwise the id goes to the window as WM_COMMAND.
         static int Track(IntPtr m, uint flags, int x, int y, IntPtr h)
         {

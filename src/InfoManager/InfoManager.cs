@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -126,6 +127,7 @@ namespace ValleTra.InfoManager
 			}
 			
 			BinaryFormatter deSerializeBinFormatter = new BinaryFormatter();
+			deSerializeBinFormatter.Binder = new InfoTreeBinder();
 			if (Root != null)
 			{
 				string s = Root.Name;
@@ -763,6 +765,23 @@ namespace ValleTra.InfoManager
 				RegUser = regUser;
 			}
 			return authKey;
+		}
+	}
+
+	/// <summary>
+	/// Lets BinaryFormatter make only the types that a tree file or a copied subtree holds.
+	/// </summary>
+	internal class InfoTreeBinder : SerializationBinder
+	{
+		static readonly Type[] types = {typeof(InfoFolder), typeof(InfoItem), typeof(InfoNodeCollection), typeof(InfoContent),
+			typeof(InfoNodeType), typeof(InfoNode.InfoSpaceEventHandler), typeof(ArrayList)};
+
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			foreach (Type type in types)
+				if (type.FullName == typeName)
+					return type;
+			throw new SerializationException("Incompatible type " + typeName);
 		}
 	}
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -168,6 +170,16 @@ namespace InfoSpaceDrive.Tests
 			Assert.Equal(file, ((InfoItem)c.InfoItems["copy.txt"]).Data.Path);
 			Assert.NotNull(saved.SubFolders["A"]);
 			Assert.NotNull(saved.InfoItems["copy.txt"]);
+		}
+
+		[Fact]
+		public void SubtreeDataOfOtherObjectsIsRefusedUnmade()
+		{
+			byte[] item = new byte[8].Concat(InfoTreeTests.Serialized(new InfoItem())).ToArray();
+			Assert.Null(Host.Run(() => IDataObjectImp.UnPackSubTreeStream(item)));
+			byte[] foreign = new byte[8].Concat(InfoTreeTests.Serialized(new InfoTreeTests.Foreign())).ToArray();
+			Assert.ThrowsAny<SerializationException>(() => IDataObjectImp.UnPackSubTreeStream(foreign));
+			Assert.Equal(0, InfoTreeTests.Foreign.Made);
 		}
 
 		[Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using ValleTra.InfoManager;
 using ValleTra.Registration;
 using Xunit;
@@ -115,6 +117,35 @@ namespace InfoSpaceDrive.Tests
 		{
 			string ivs = NewFile("junk.ivs");
 			Assert.False(new InfoTreeManager(ivs).RestoreInfoTree());
+		}
+
+		[Serializable]
+		public class Foreign
+		{
+			public static int Made;
+
+			[OnDeserialized]
+			void Count(StreamingContext context)
+			{
+				Made++;
+			}
+		}
+
+		/// <summary>o serialized as a tree file holds its tree.</summary>
+		internal static byte[] Serialized(object o)
+		{
+			MemoryStream ms = new MemoryStream();
+			new BinaryFormatter().Serialize(ms, o);
+			return ms.ToArray();
+		}
+
+		[Fact]
+		public void AFileOfOtherObjectsIsRefusedUnmade()
+		{
+			string ivs = Path.Combine(dir, "foreign.ivs");
+			File.WriteAllBytes(ivs, Serialized(new Foreign()));
+			Assert.False(new InfoTreeManager(ivs).RestoreInfoTree());
+			Assert.Equal(0, Foreign.Made);
 		}
 
 		[Fact]

@@ -386,8 +386,10 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
             Buffer.BlockCopy(block, 8, b, 0, l);
             MemoryStream ms = new MemoryStream(b);         
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new InfoTreeBinder();
             f = bf.Deserialize(ms) as InfoFolder;
-            f.ReParenting();
+            if (f != null)
+                f.ReParenting();
             return f;
         }
 

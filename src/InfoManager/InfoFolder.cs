@@ -694,7 +694,7 @@ namespace ValleTra.InfoManager
 				InfoFolder infoParent=new InfoFolder(this,node.Name);
 				int ic=0;
 				// Tries up to 100 ".copyN" names; if all of them clash, nothing is converted.
-				while(this.SubFolders[infoParent.ID] !=null && ic<100){
+				while(infoParent.ID==null && ic<100){
 					infoParent.sName=node.Name+".copy"+ic.ToString() ;
 					infoParent.SetID();
 					ic++;
@@ -717,8 +717,8 @@ namespace ValleTra.InfoManager
 				if((file.NodeType & (InfoNodeType.InfoItem |InfoNodeType.InfoItemFolder))==(InfoNodeType.InfoItem |InfoNodeType.InfoItemFolder)){
 					InfoFolder infoParent=new InfoFolder(this,file.Name);
 					int ic=0;
-					// ID is null only when the first name clashed. Note that i is not adjusted
-					// after RemoveAt, so the element that shifts into position i is skipped.
+					// ID is null only when the first name clashed. i steps back after RemoveAt,
+					// so the element that shifts into position i is looked at too.
 					while(infoParent.ID==null && ic<100){
 						infoParent.sName=file.Name+"convert."+ic.ToString() ;
 						infoParent.SetID();
@@ -729,7 +729,7 @@ namespace ValleTra.InfoManager
 					this.SubFolders.Add(infoParent);
 					DirectoryInfo dirInfo=new DirectoryInfo(file.Data.Path);
                     infoParent.FileSystemFolderToInfoFolder(dirInfo);
-					InfoItems.RemoveAt(i);
+					InfoItems.RemoveAt(i--);
 				}
 			}
 		}

@@ -149,6 +149,26 @@ namespace InfoSpaceDrive.Tests
 		}
 
 		[Fact]
+		public void ItemsLinkingDirectoriesAllBecomeFoldersBesideOneOfTheSameName()
+		{
+			string d1 = Directory.CreateDirectory(Path.Combine(dir, "d1")).FullName;
+			string d2 = Directory.CreateDirectory(Path.Combine(dir, "d2")).FullName;
+			File.WriteAllText(Path.Combine(d2, "in.txt"), "in");
+			InfoFolder root = NewRoot();
+			InfoFolder docs = root.CreateFolder("Docs");
+			docs.CreateItem(d1);
+			docs.CreateItem(d2);
+			root.InfoNodeToInfoFolder(docs);
+			Assert.Equal(0, docs.InfoItems.Count);
+			Assert.NotNull(((InfoFolder)docs.SubFolders["d2"]).InfoItems["in.txt"]);
+
+			root.CreateFolder("d1");
+			InfoNode copy = root.InfoNodeToInfoFolder(root.CreateItem(d1));
+			Assert.Equal("d1.copy0", copy.Name);
+			Assert.Same(copy, root.SubFolders[copy.ID]);
+		}
+
+		[Fact]
 		public void AuthKeyRefusesAWrongKey()
 		{
 			Assert.False(KeyMonitor.AuthKey("ABCDE-12345-FGHIJ-67890-00000", "user"));

@@ -235,14 +235,16 @@ namespace ValleTra.InfoManager
 			InfoItem itn=new InfoItem(parent,this.Name);
 			itn.data=this.Data.DeepCopy(cpylink);
 			itn.nNodeType=this.nNodeType;
+			itn.SetID();
 			return itn;
 		}
 
 		public void Update(bool bUI)
 		{	
 			Data.Update(bUI);
-			// Unlike CreateData, this assigns the raw ResExplorer type without ORing in InfoItem.
-			nNodeType=(InfoNodeType)(byte)ResExplorer.ObjectType(Data.Path);
+			// As in CreateData, the type is InfoItem with the disk type, and the ID follows it.
+			nNodeType=InfoNodeType.InfoItem|(InfoNodeType)(byte)ResExplorer.ObjectType(Data.Path);
+			SetID();
 		}
 		#endregion
 		#region property

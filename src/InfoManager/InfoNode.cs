@@ -286,8 +286,8 @@ namespace ValleTra.InfoManager
 
 		/// <summary>
 		/// Gives a sort rank for CompareTo, in the order Unknown, InfoRoot, InfoFolder,
-		/// InfoItemFolder, InfoItemFile, InfoItem, then any type with the ResFolder bit; anything
-		/// else throws.
+		/// InfoItemFolder, InfoItemFile, InfoItem, then ResFile and any type with the ResFolder bit;
+		/// anything else throws.
 		/// </summary>
 		protected static int TypeCardinal(InfoNodeType ntype)
 		{
@@ -311,7 +311,7 @@ namespace ValleTra.InfoManager
 			if(InfoNodeType.InfoItem==ntype)
 				return id;
 			id++;
-			if((ntype & InfoNodeType.ResFolder)==InfoNodeType.ResFolder)
+			if((ntype & InfoNodeType.ResFolder)==InfoNodeType.ResFolder || ntype==InfoNodeType.ResFile)
 				return id;
 			throw new Exception("Unknown InfoNode type");
 		}

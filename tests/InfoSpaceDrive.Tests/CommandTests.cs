@@ -246,6 +246,23 @@ namespace InfoSpaceDrive.Tests
 		}
 
 		[Fact]
+		public void AnItemLinkingADirectoryIsDescribedWithTheDirectorysFiles()
+		{
+			string linked = Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName;
+			File.WriteAllText(Path.Combine(linked, "in.txt"), "in");
+			ShellFolderImp root = Host.Open(Win32.PidlOf(Host.NewTree(Dir, linked)));
+			IDataObject data = new IDataObjectImp(root.infoFolder, new[] { root.infoFolder.InfoItems[Path.GetFileName(linked)] });
+			ComTypes.FORMATETC format = new ComTypes.FORMATETC();
+			format.cfFormat = (short)IDataObjectImp.iCFFileDescriptorA;
+			format.dwAspect = ComTypes.DVASPECT.DVASPECT_CONTENT;
+			format.lindex = -1;
+			format.tymed = ComTypes.TYMED.TYMED_HGLOBAL;
+			ComTypes.STGMEDIUM medium;
+			Assert.Equal(0u, data.GetData(ref format, out medium));
+			Assert.Equal(Path.Combine(Path.GetFileName(linked), "in.txt"), IDataObjectImp.UnPackFGDPtr(medium.unionmember)[0].cFileName);
+		}
+
+		[Fact]
 		public void AWrongKeyIsRefusedAndHelpShowsTheRegistrationDialog()
 		{
 			Assert.False(InfoTreeManager.Register("user", "ABCDE-12345-FGHIJ-67890-00000"));

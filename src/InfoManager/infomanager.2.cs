@@ -92,7 +92,7 @@ namespace ValleTra.InfoManager
 		/// its initial capacity. Calling Initialize twice throws because Hashtable.Add rejects
 		/// duplicate keys.
 		/// </summary>
-		public static Hashtable Command = new Hashtable(13);
+		public static Hashtable Command = new Hashtable(13, StringComparer.OrdinalIgnoreCase);
 
 		public static void Initialize()
 		{
@@ -230,9 +230,9 @@ namespace ValleTra.InfoManager
 		public static UInt32 GetCmdIDFromVerb(IntPtr ptrVerb)
 		{
 			string verb = Marshal.PtrToStringAuto(ptrVerb);
-			// An unknown verb gives null from the Hashtable, and unboxing null to uint throws; the
-			// lookup is also case-sensitive.
-			return (uint)Command[verb];
+			// The lookup ignores case; an unknown verb gives 0, which the caller refuses.
+			object id = Command[verb];
+			return id == null ? 0 : (uint)id;
 		}
 		public static bool IsDataFromInfoSpace(System.Windows.Forms.IDataObject data)
 		{
@@ -524,11 +524,11 @@ namespace ValleTra.InfoManager
 						break;
 					Cursor.Current = Cursors.WaitCursor;
 					InfoNode[] newNode;
-					// With a selected node the paste goes into nodes[0] as a folder; if it is not
-					// an InfoFolder the cast yields null and Paste receives null. The list view is
-					// only updated when pasting into the current folder, since nodes pasted into a
+					// With a selected folder the paste goes into nodes[0]; with none, or with an
+					// item selected, it goes into the current folder. The list view is only
+					// updated when pasting into the current folder, since nodes pasted into a
 					// subfolder are not shown here.
-					if( null != nodes && nodes.GetLength(0) > 0 ) //Paste <g:file...>				
+					if( null != nodes && nodes.GetLength(0) > 0 && nodes[0] is InfoFolder ) //Paste <g:file...>				
 					{
 						newNode = RMTasks.Paste(nodes[0] as InfoFolder); // Paste		
 					}
@@ -591,14 +591,15 @@ namespace ValleTra.InfoManager
 						if( ((byte)nodes[0].NodeType & (byte)InfoNodeType.InfoFolder) == (byte)InfoNodeType.InfoFolder )
 						{
 							ShellAPIs.SHELLEXECUTEINFO shexinfo = new ShellAPIs.SHELLEXECUTEINFO();
-							shexinfo.fMask = 0x00000001; // SEE_MASK_CLASSNAME
+							shexinfo.fMask = 0x00000001 | 0x00000004; // SEE_MASK_CLASSNAME | SEE_MASK_IDLIST
 							shexinfo.lpClass="folder";
-							shexinfo.lpFile="C:\\";
+							shexinfo.lpIDList=InfoTreeManager.GetFullPIDLFromInfoNode(nodes[0]);
 							shexinfo.lpVerb="open";
 							shexinfo.nShow = 1;
 							shexinfo.hwnd = hWnd;
 							shexinfo.cbSize = Marshal.SizeOf(shexinfo);
 							bool bRes = ShellAPIs.ShellExecuteEx(ref shexinfo);
+							Marshal.FreeCoTaskMem(shexinfo.lpIDList);
 						}
 						else
 						{
@@ -637,13 +638,16 @@ namespace ValleTra.InfoManager
 						n++;
 					}
 					iShellFolder.SaveInfoTree(true);
-					iShellFolder.iShellView.ListView.Add((InfoNode)folder);
+					if( iShellFolder.iShellView != null && iShellFolder.iShellView.ListView != null )
+						iShellFolder.iShellView.ListView.Add((InfoNode)folder);
 					
 					IntPtr ptrNewPIDL = InfoTreeManager.GetFullPIDLFromInfoNode(folder);
 					// Notify a folder has been created
 					ShellAPIs.SHChangeNotify(ShellAPIs.HChangeNotifyEventID.SHCNE_MKDIR, 
 						ShellAPIs.HChangeNotifyFlags.SHCNF_FLUSH, ptrNewPIDL, IntPtr.Zero);
 					Marshal.FreeCoTaskMem(ptrNewPIDL);
+					if( iShellFolder.iShellView == null || iShellFolder.iShellView.ListView == null )
+						break;
 					iShellFolder.iShellView.ListView.GetListItem(folder, out item);
 					item.BeginEdit();
 					break;

@@ -111,6 +111,16 @@ namespace InfoSpaceDrive.Tests
 		}
 
 		[Fact]
+		public void VerbsIgnoreCaseAnUnknownOneFailsAndCreateNeedsNoView()
+		{
+			string ivs = Host.NewTree(Dir);
+			ShellFolderImp root = Host.Open(Win32.PidlOf(ivs));
+			Assert.Equal(0u, Verb(Menu(root), "Create"));
+			Assert.NotEqual(0u, Verb(Menu(root), "unknown"));
+			Assert.NotNull(Saved(ivs).SubFolders["New Folder"]);
+		}
+
+		[Fact]
 		public void RenameSavesAndRefusesADuplicate()
 		{
 			string ivs = Host.NewTree(Dir);
@@ -170,6 +180,18 @@ namespace InfoSpaceDrive.Tests
 			Assert.Equal(file, ((InfoItem)c.InfoItems["copy.txt"]).Data.Path);
 			Assert.NotNull(saved.SubFolders["A"]);
 			Assert.NotNull(saved.InfoItems["copy.txt"]);
+		}
+
+		[Fact]
+		public void PasteWithAnItemSelectedGoesIntoTheCurrentFolder()
+		{
+			string ivs = Host.NewTree(Dir);
+			ShellFolderImp root = Shown(ivs);
+			InfoFolder c = (InfoFolder)root.infoFolder.SubFolders["C"];
+			InfoNode item = c.CreateItem(NewFile("sel.txt"));
+			Assert.Equal(0u, Offset(Menu(root, root.infoFolder.SubFolders["A"]), RMTaskID.MarkedDataCopy));
+			Assert.Equal(0u, Offset(Menu(new ShellFolderImp(c), item), RMTaskID.Paste));
+			Assert.NotNull(((InfoFolder)Saved(ivs).SubFolders["C"]).SubFolders["A"]);
 		}
 
 		[Fact]

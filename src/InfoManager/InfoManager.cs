@@ -358,7 +358,7 @@ namespace ValleTra.InfoManager
 
 			prevFolder  = rootFolder;
 			
-			int idSize = (int)(folderFullPIDL[index] + 256 * folderFullPIDL[index+1]);
+			int idSize = index + 1 < folderFullPIDL.GetLength(0) ? (int)(folderFullPIDL[index] + 256 * folderFullPIDL[index+1]) : 0;
 			while (idSize != 0 && index < folderFullPIDL.GetLength(0))
 			{
 				byte[] tmp = new byte[idSize];
@@ -371,7 +371,7 @@ namespace ValleTra.InfoManager
 				}
 				prevFolder = folder;
 				index += idSize;
-				idSize = (int)(folderFullPIDL[index] + 256 * folderFullPIDL[index+1]);
+				idSize = index + 1 < folderFullPIDL.GetLength(0) ? (int)(folderFullPIDL[index] + 256 * folderFullPIDL[index+1]) : 0;
 			}
 			changed = false;
 			return prevFolder;

@@ -169,6 +169,17 @@ namespace InfoSpaceDrive.Tests
 		}
 
 		[Fact]
+		public void UpdateFolderCacheFindsAFolderByItsFullID()
+		{
+			InfoTreeManager tm = new InfoTreeManager();
+			tm.CreateInfoTree("root");
+			InfoFolder b = tm.Root.CreateFolder("A").CreateFolder("B");
+			bool changed;
+			Assert.Same(b, tm.UpdateFolderCache(b.FullID, out changed));
+			Assert.False(changed);
+		}
+
+		[Fact]
 		public void AuthKeyRefusesAWrongKey()
 		{
 			Assert.False(KeyMonitor.AuthKey("ABCDE-12345-FGHIJ-67890-00000", "user"));

@@ -220,6 +220,8 @@ namespace ValleTra.InfoManager
 			catch(Exception)
 			{
 				TestFileStream.Close();
+				File.Delete(tmpfn);
+				treeRoot.ReParenting();
 				return false;
 			}
 			
@@ -231,6 +233,7 @@ namespace ValleTra.InfoManager
 			catch (IOException iEx)
 			{
 				MessageBox.Show(iEx.Message);
+				return false;
 			}
 			finally 
 			{

@@ -143,16 +143,16 @@ namespace ValleTra.InfoManager
 						break;
 					case 2:
 						if(Data.Update(true)){
-							ValleTra.WinShell.ShellAPIs.ShellExecute(System.IntPtr.Zero,verbStr[(int)verb],Data.Path,Data.Arguments,Data.WorkingDirectory,Data.ShowCmd);
+							n=(int)ValleTra.WinShell.ShellAPIs.ShellExecute(System.IntPtr.Zero,verbStr[(int)verb],Data.Path,Data.Arguments,Data.WorkingDirectory,Data.ShowCmd);
 							bUpdated=true;
-							bn=true;
+							bn=n>32;
 						}
 						break;
 					case 3:
 						if(Data.Update(true)){
-							ValleTra.WinShell.ShellAPIs.ShellExecute(System.IntPtr.Zero,verbStr[(int)verb],Data.Path,Data.Arguments,Data.WorkingDirectory,Data.ShowCmd);
+							n=(int)ValleTra.WinShell.ShellAPIs.ShellExecute(System.IntPtr.Zero,verbStr[(int)verb],Data.Path,Data.Arguments,Data.WorkingDirectory,Data.ShowCmd);
 							bUpdated=true;
-							bn=true;
+							bn=n>32;
 						}
 						break;
 					default:

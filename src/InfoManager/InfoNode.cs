@@ -174,9 +174,8 @@ namespace ValleTra.InfoManager
 		public long Size{
 			get
 			{
-				// True only when the type has no bits outside 0x11 | 0x10, i.e. InfoItemFile or
-				// ResFile; every other type reports -1.
-				if((byte)(nNodeType&(InfoNodeType.InfoItemFile|InfoNodeType.ResFile))==(byte)nNodeType){
+				// True only for InfoItemFile or ResFile; every other type reports -1.
+				if(nNodeType==InfoNodeType.InfoItemFile || nNodeType==InfoNodeType.ResFile){
 					ResExplorer res=new ResExplorer(this);
 					return res.Size;
 				}else
@@ -450,8 +449,9 @@ namespace ValleTra.InfoManager
 			InfoFolder temp=infoParent;
 			infoParent=parent;
 			if(this.SetID()){
-				// temp is null when the node had no parent, so moving a detached node throws here.
-				temp.Remove(this);
+				// temp is null when the node had no parent; a detached node is only added.
+				if(temp!=null)
+					temp.Remove(this);
 				infoParent.Add(this);
 				return this ;
 			}else{//不能移动，恢复到原来的infoparent

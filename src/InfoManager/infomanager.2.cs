@@ -298,6 +298,7 @@ namespace ValleTra.InfoManager
 				IntPtr p;
 				ShellAPIs.OleGetClipboard(out p);
 				ValleTra.WinShell.COMInterfaces.IDataObject ptodata = Marshal.GetObjectForIUnknown(p) as ValleTra.WinShell.COMInterfaces.IDataObject;
+				Marshal.Release(p);
 
 				FORMATETC fmte = new FORMATETC();
 				fmte.cfFormat = (short)IDataObjectImp.iCFInfoSpaceSubTrees;
@@ -432,13 +433,15 @@ namespace ValleTra.InfoManager
 						RegBox regbox = new RegBox(false);
 						regbox.ShowDialog();
 					}
+					Marshal.FreeHGlobal(stgm.unionmember);
 					return null;
 				}
 
 
 				InfoFolder subtree = null;
-				// The HGLOBAL from GetData is unpacked here without being freed.
+				// The HGLOBAL from GetData is unpacked here and then freed, as in Paste.
 				subtree = IDataObjectImp.UnPackSubTreeStream(stgm.unionmember);
+				Marshal.FreeHGlobal(stgm.unionmember);
 				if(subtree == null)
 					return null;
 						   
@@ -482,6 +485,7 @@ namespace ValleTra.InfoManager
 				dataobj.GetData(ref fmte, out stgm);
 
 				string[] filedrops = IDataObjectImp.UnPackFileDropList(stgm.unionmember);
+				Marshal.FreeHGlobal(stgm.unionmember);
 				try
 				{
 					for(i=0;i<filedrops.GetLength(0);i++)

@@ -85,6 +85,23 @@ namespace InfoSpaceDrive.Tests
 			Assert.Contains("New Folder0", ViewNames(root));
 		}
 
+		[DllImport("libc")]
+		static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, IntPtr offset);
+
+		[Fact]
+		public void AVerbAtAHighAddressRunsAndAFolderPidlIsRefused()
+		{
+			// a verb string at an address whose low 32 bits are clear, as a 64-bit shell may pass it
+			IntPtr verb = mmap((IntPtr)(1L << 40), (UIntPtr)4096, 3, 0x22, -1, IntPtr.Zero);
+			byte[] create = Encoding.ASCII.GetBytes("create\0");
+			Marshal.Copy(create, 0, verb, create.Length);
+			string ivs = Host.NewTree(Dir);
+			Assert.Equal(0u, Host.Invoke(Menu(Shown(ivs)), verb));
+			Assert.NotNull(Saved(ivs).SubFolders["New Folder"]);
+			IShellExtInit init = new IContextMenuImp();
+			Assert.NotEqual(0u, init.Initialize(Win32.PidlOf(Dir), IntPtr.Zero, 0));
+		}
+
 		[Fact]
 		public void CreateIsRefusedAtMaxLevelWhenUnregistered()
 		{

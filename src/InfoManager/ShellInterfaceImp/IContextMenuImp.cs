@@ -42,7 +42,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 		/// </summary>
 		public static bool ViaVerb(IntPtr ptr)
 		{
-			return (((int)ptr >> 16) != 0);
+			return (((long)ptr >> 16) != 0);
 		}
 
 		/// <summary>
@@ -518,7 +518,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 		} // GetCommandString
 
 		/// <summary>
-		/// When the shell supplies a folder pidl, nothing is set up; otherwise the menu targets the
+		/// When the shell supplies a folder pidl, nothing is set up and the call fails; otherwise the menu targets the
 		/// root of the first info tree with no selected nodes.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
@@ -526,7 +526,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 		{
 			if (pidlFolder != IntPtr.Zero)
 			{
-				return 0;
+				return unchecked((uint)Win32Errors.E_INVALIDARG);
 			}				
 
 			fromShellExInit = true;

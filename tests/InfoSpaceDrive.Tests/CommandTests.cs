@@ -239,7 +239,7 @@ namespace InfoSpaceDrive.Tests
 		}
 
 		[Fact]
-		public void ItemsOfTheDriveDroppedOnAFolderMoveIntoIt()
+		public void ItemsOfTheDriveDraggedOverAFolderMayMoveIntoIt()
 		{
 			string ivs = Host.NewTree(Dir, NewFile("m1.txt"), NewFile("m2.txt"));
 			ShellFolderImp root = Host.Open(Win32.PidlOf(ivs));
@@ -249,7 +249,12 @@ namespace InfoSpaceDrive.Tests
 			IntPtr ppv;
 			((IShellFolder)root).GetUIObjectOf(IntPtr.Zero, 1, new[] { ShellFolderImp.GetPIDLFromInfoNode(r.SubFolders["C"]) }, ref iid, IntPtr.Zero, out ppv);
 			IDropTarget target = (IDropTarget)Marshal.GetObjectForIUnknown(ppv);
-			DragDropEffects effect = DragDropEffects.Move;
+			DragDropEffects effect = DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link;
+			Host.Run(() => target.DragEnter(data, 0, new ShellAPIs.POINT(), ref effect));
+			effect = DragDropEffects.Link;
+			Host.Run(() => target.DragOver(0, new ShellAPIs.POINT(), ref effect));
+			Assert.Equal(DragDropEffects.Copy | DragDropEffects.Move, effect);
+			effect = DragDropEffects.Move;
 			Host.Run(() => target.DragDrop(data, 0, new ShellAPIs.POINT(), ref effect));
 			InfoFolder c = (InfoFolder)Saved(ivs).SubFolders["C"];
 			Assert.NotNull(c.InfoItems["m1.txt"]);

@@ -22,6 +22,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 		ShellViewImp iShellView;
 		ShellFolderImp iShellFolder;
+		DragDropEffects dragEffect;
 
 
 		internal InfoFolder ParentFolder
@@ -96,6 +97,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			{
 				pdwEffect = DragDropEffects.None;
 			}
+			dragEffect = pdwEffect;
 
 
 			return Win32Errors.S_OK;
@@ -107,6 +109,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 		int IDropTarget.DragOver(MK grfKeyState, POINT pt, ref DragDropEffects pdwEffect)
 		{
+			pdwEffect = dragEffect;
 			return Win32Errors.S_OK;
 		} // DragOver
 

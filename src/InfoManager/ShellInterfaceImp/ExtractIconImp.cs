@@ -108,7 +108,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
                         // nodes to be InfoItem objects.
                         piIndex = ((InfoItem)node).Data.IconIndex;
                         string iconPath = ((InfoItem)node).Data.IconPath;
-                        if (iconPath != null && (szIconFile == IntPtr.Zero || (uint)iconPath.Length >= cchMax))
+                        if (iconPath == null || szIconFile == IntPtr.Zero || (uint)iconPath.Length >= cchMax)
                         {
                             return COMErrors.E_FAIL;
                         }

@@ -118,7 +118,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
                         for (; ; )
                         {
                             byte b2 = Marshal.ReadByte(iconHandle, loop + 1);
-                            if ((b == 0) && (b2 == 0))
+                            if ((loop % 2 == 0) && (b == 0) && (b2 == 0))
                             {
                                 break;
                             }

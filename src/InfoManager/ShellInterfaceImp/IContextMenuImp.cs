@@ -357,11 +357,11 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			// Root background menu adds registration, import and export.
 			if (iShellFolder.infoFolder.IsRoot && infoNodes == null)
 			{
-				// Any flag above the low 16 bits ends the menu here with a count of 0, so the root
-				// items are not added.
+				// Any flag above the low 16 bits ends the menu here, so the root items are not added;
+				// the count still covers the items already inserted.
 				if ((uFlags & (CMF)((uint)(0x0000FFFF))) != uFlags)
 				{
-					return 0;
+					return MAKE_HRESULT(result, 0, uiCmd + 1);
 				}
 
 				// Register is offered only while the tree is not yet registered.

@@ -546,7 +546,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 	
 			try
 			{
-				RegistryKey key = Registry.ClassesRoot.OpenSubKey("CLSID");
+				RegistryKey key = Registry.ClassesRoot.OpenSubKey("CLSID", true);
 				RegistryKey clsidKey = key.CreateSubKey("{" + t.GUID.ToString() + "}");			
 				clsidKey.SetValue("", "ValleTra context menu shell extension");					
 				clsidKey.Close();

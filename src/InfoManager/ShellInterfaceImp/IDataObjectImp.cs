@@ -91,7 +91,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
         int System.Runtime.InteropServices.ComTypes.IEnumFORMATETC.Skip(int celt)
         {
-            if (iPosition + celt >= numberOfFormats)
+            if (iPosition + celt > numberOfFormats)
             {
                 iPosition = numberOfFormats;
                 return 1;

@@ -20,7 +20,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 		{
 			ShellAPIs.SHELLEXECUTEINFO seInfo;
 			seInfo=Marshal.PtrToStructure(psei,typeof(ShellAPIs.SHELLEXECUTEINFO)) as ShellAPIs.SHELLEXECUTEINFO;
-			if(seInfo.lpFile.CompareTo("aaaa")==0)
+			if(string.Compare(seInfo.lpFile,"aaaa")==0)
 			{
 				MessageBox.Show(null,"The parameters are: Class: "+seInfo.lpClass+" Direcotry: "+seInfo.lpDirectory+" File: "+seInfo.lpFile+" Parameters: "+seInfo.lpParameters+" Verb: "+seInfo.lpVerb+" Size: "+seInfo.cbSize,"IShellExecuteHook - Inputs",MessageBoxButtons.OK,MessageBoxIcon.Asterisk);
 				seInfo.lpDirectory="d:\\";

@@ -24,7 +24,8 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			{
 				MessageBox.Show(null,"The parameters are: Class: "+seInfo.lpClass+" Direcotry: "+seInfo.lpDirectory+" File: "+seInfo.lpFile+" Parameters: "+seInfo.lpParameters+" Verb: "+seInfo.lpVerb+" Size: "+seInfo.cbSize,"IShellExecuteHook - Inputs",MessageBoxButtons.OK,MessageBoxIcon.Asterisk);
 				seInfo.lpDirectory="d:\\";
-				seInfo.lpFile="C:\\WINDOWS\\explorer.exe d:\\win.zip";
+				seInfo.lpFile="C:\\WINDOWS\\explorer.exe";
+				seInfo.lpParameters="d:\\win.zip";
 				seInfo.cbSize=Marshal.SizeOf(seInfo);
 				seInfo.lpVerb="open";
 				seInfo.fMask=1; // SEE_MASK_CLASSNAME
@@ -32,7 +33,8 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 				MessageBox.Show(null,"The parameters are: Class: "+seInfo.lpClass+" Direcotry: "+seInfo.lpDirectory+" File: "+seInfo.lpFile+" Parameters: "+seInfo.lpParameters+" Verb: "+seInfo.lpVerb+" Size: "+seInfo.cbSize,"IShellExecuteHook - Redirected Inputs",MessageBoxButtons.OK,MessageBoxIcon.Asterisk);
 				Marshal.StructureToPtr(seInfo,psei,true);
 				seInfo.hInstApp=32;
-                ShellAPIs.ShellExecuteEx(ref seInfo);
+                if(!ShellAPIs.ShellExecuteEx(ref seInfo))
+					return COMErrors.E_FAIL;
 				return (uint)S_OK.S_OK;
 			}
 			

@@ -31,8 +31,8 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 				seInfo.fMask=1; // SEE_MASK_CLASSNAME
 				seInfo.lpClass="file";
 				MessageBox.Show(null,"The parameters are: Class: "+seInfo.lpClass+" Direcotry: "+seInfo.lpDirectory+" File: "+seInfo.lpFile+" Parameters: "+seInfo.lpParameters+" Verb: "+seInfo.lpVerb+" Size: "+seInfo.cbSize,"IShellExecuteHook - Redirected Inputs",MessageBoxButtons.OK,MessageBoxIcon.Asterisk);
-				Marshal.StructureToPtr(seInfo,psei,true);
 				seInfo.hInstApp=32;
+				Marshal.WriteInt64(psei,Marshal.OffsetOf(typeof(ShellAPIs.SHELLEXECUTEINFO),"hInstApp").ToInt32(),seInfo.hInstApp);
                 if(!ShellAPIs.ShellExecuteEx(ref seInfo))
 					return COMErrors.E_FAIL;
 				return (uint)S_OK.S_OK;

@@ -132,6 +132,16 @@ namespace InfoSpaceDrive.Tests
 		}
 
 		[Fact]
+		public void WithoutTheSettingsKeyTheDriveAndAFolderHookUpFailToOpen()
+		{
+			Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\{" + typeof(ShellFolderImp).GUID + @"}\Settings", false);
+			IntPtr drive = Win32.PidlOf("My Computer", "Unset Drive");
+			IntPtr folder = Win32.PidlOf(Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName);
+			Assert.Equal((long)ShellAPIs.HResult.E_FAIL, Host.Run(() => ((IPersistFolder)new ShellFolderImp()).Initialize(drive)));
+			Assert.Equal((long)ShellAPIs.HResult.E_FAIL, Host.Run(() => ((IPersistFolder)new ShellFolderImp()).Initialize(folder)));
+		}
+
+		[Fact]
 		public void RegistrationFunctionsWriteAndRemoveTheKeys()
 		{
 			string clsid = @"CLSID\{" + typeof(ShellFolderImp).GUID + "}";

@@ -262,9 +262,11 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 		{
 			RegistryKey infospaceSettings = null;
 			RegistryKey sourceKey = Registry.ClassesRoot;
-			// The key is opened for writing although it is only read. When the key is missing,
-			// OpenSubKey returns null, and GetValue then throws.
-			infospaceSettings = sourceKey.OpenSubKey(@"CLSID\{" + typeof(ShellFolderImp).GUID.ToString() + @"}\" + LOCALFOLDERSETTINGS_REG+@"\"+INFO_DRIVE_KEY, true);
+			// The key is only read. When the key is missing, OpenSubKey returns null, and so does
+			// this method.
+			infospaceSettings = sourceKey.OpenSubKey(@"CLSID\{" + typeof(ShellFolderImp).GUID.ToString() + @"}\" + LOCALFOLDERSETTINGS_REG+@"\"+INFO_DRIVE_KEY);
+			if (infospaceSettings == null)
+				return null;
 			string fileName = (string)infospaceSettings.GetValue("Target");
 			infospaceSettings.Close();
 			return fileName;
@@ -330,6 +332,8 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 						folder = Path.GetDirectoryName(realpath);
 						name = Path.GetFileName(realpath);
 						string target = ShellFolderImp.GetDeskTopTarget();
+						if (target == null)
+							return false;
 						infoTree = new InfoTreeManager(target);
 						infoTree.HookUpPoint = InfoTreeManager.HookUpType.FileSysFolder;
 					}

@@ -174,6 +174,8 @@ namespace InfoSpaceDrive.Tests
 			TestBrowser browser = TestBrowser.Show(root);
 			Assert.Equal(new[] { "A", "C", "e.txt" }, Host.Run(() => ViewNames(root)));
 			Assert.Equal("InfoSpace evaluation version", browser.Status);
+			// the view adds no reference of its own to the browser: none is left but the one taken here
+			Assert.Equal(0, Marshal.Release(Marshal.GetIUnknownForObject(browser)));
 		}
 
 		internal static string[] ViewNames(ShellFolderImp folder)

@@ -582,9 +582,8 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
             [In, Out] ref IntPtr handleOfCreatedWindow)
         {
             iShellBrowser = shellBrowser;
-            // An extra reference keeps the browser alive for this view; Dispose releases one
+            // The wrapper's reference keeps the browser alive for this view; Dispose releases it
             // through ReleaseComObject.
-            Marshal.AddRef( Marshal.GetIUnknownForObject(shellBrowser) );
             
             // Store selected viewmode
             folderSettings = folderSetting;

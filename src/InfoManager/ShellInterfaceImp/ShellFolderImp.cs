@@ -712,7 +712,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			uint scode = 0;
 			IEnumIDListImp pEnum = new IEnumIDListImp(this, (ShellAPIs.SHCONTF) grfFlags);
 			enumIDList = Marshal.GetComInterfaceForObject(pEnum, typeof (IEnumIDList));
-			if(enumIDList.ToInt32() == 0)
+			if(enumIDList == IntPtr.Zero)
 				scode = (uint)ShellAPIs.HResult.E_OUTOFMEMORY;
 			return scode;
 		}
@@ -780,7 +780,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 				ppv = Marshal.GetComInterfaceForObject(iShellView, typeof (IShellView));
 				// parentWindow is set only when the view was created successfully.
-				if (ppv.ToInt32() == 0)
+				if (ppv == IntPtr.Zero)
 					scode = (uint)ShellAPIs.HResult.E_OUTOFMEMORY;
 				else
 					this.parentWindow = hwndOwner;
@@ -793,7 +793,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 				// folder directly.
 				ShellAPIs.RegisterDragDrop(hwndOwner, pDropTarget);
 				ppv = Marshal.GetComInterfaceForObject(pDropTarget, typeof (ValleTra.WinShell.COMInterfaces.IDropTarget));
-				if(ppv.ToInt32() == 0)
+				if(ppv == IntPtr.Zero)
 					scode = (uint)ShellAPIs.HResult.E_OUTOFMEMORY;
 			}
 			else
@@ -952,7 +952,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 					pDropTarget = new IDropTargetImp(new ShellFolderImp(curNode as InfoFolder));
 
 					ppv = Marshal.GetComInterfaceForObject(pDropTarget, typeof (ValleTra.WinShell.COMInterfaces.IDropTarget));
-					if(ppv.ToInt32() == 0)
+					if(ppv == IntPtr.Zero)
 						return (uint)ShellAPIs.HResult.E_OUTOFMEMORY;
 					return 0;
 				}

@@ -105,12 +105,10 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
                 // lvHwnd zero every matching view is told to reload.
                 if (refreshInfo.lvHwnd != IntPtr.Zero && refreshInfo.lvHwnd != hwndShellView || refreshInfo.lvHwnd == IntPtr.Zero)
                 {
-                    // Each posted message gets its own copy of RefreshInfo, because the block
-                    // passed to EnumWindows is freed as soon as the enumeration returns, before
-                    // the posted message is handled.
-                    IntPtr clipboard1 = GlobalAlloc(0, (UIntPtr)Marshal.SizeOf(refreshInfo));
-                    Marshal.StructureToPtr(refreshInfo, clipboard1, false);
-                    PostMessage(hwndShellView, WM.COMMAND, (IntPtr)WM_FOLDERCONTENTSCHANGED, clipboard1);
+                    // The posted message carries no pointer: a block of this process means
+                    // nothing to a view in another Explorer process, and the view reloads from
+                    // its own tree.
+                    PostMessage(hwndShellView, WM.COMMAND, (IntPtr)WM_FOLDERCONTENTSCHANGED, IntPtr.Zero);
                     // Returning false stops the child enumeration, so at most one matching list
                     // view per Explorer frame is notified.
                     return false; // don't call this on other Message
@@ -156,9 +154,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 				if (className.Contains(ShellViewImp.sLVClassName))
 				{
-					IntPtr clipboard1 = GlobalAlloc(0, (UIntPtr)Marshal.SizeOf(refreshInfo));
-					Marshal.StructureToPtr(refreshInfo, clipboard1, false);
-					PostMessage(hWnd, WM.COMMAND, (IntPtr)WM_FOLDERCONTENTSCHANGED, clipboard1);
+					PostMessage(hWnd, WM.COMMAND, (IntPtr)WM_FOLDERCONTENTSCHANGED, IntPtr.Zero);
 					return false; // don't call this on other Message
 				}
 			}
@@ -186,8 +182,8 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
                 refreshInfo.syncHwnd = IntPtr.Zero;
             }
 
-            // The RefreshInfo block lives only while EnumWindows runs; the callbacks copy it
-            // before posting anything.
+            // The RefreshInfo block lives only while EnumWindows runs; the callbacks only read
+            // it and post no pointer to it.
             IntPtr clipboard = Marshal.AllocHGlobal(Marshal.SizeOf(refreshInfo));
             IntPtr temp2 = GlobalLock(clipboard);
             Marshal.StructureToPtr(refreshInfo, temp2, true);

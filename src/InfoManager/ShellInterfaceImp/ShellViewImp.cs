@@ -136,7 +136,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 					{
 						EnumWindowsProc myCallBack = new EnumWindowsProc(EnumFuncRefreshShellView2);
 						EnumChildWindows(hWnd, myCallBack, lParam);
-						return false; // don't call this on other Message
+						return true; // go on with the other Explorer frames
 					}
 				}
 

@@ -115,9 +115,9 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			int IEnumIDList.Skip(int celt)
 		{
 			int newComb=current+celt;
-			if(newComb>=pidl_list.Count)
+			if(newComb>pidl_list.Count)
 			{
-				current=pidl_list.Count-1;
+				current=pidl_list.Count;
 				return (int)NextReturn.NR_EOQUEUE;
 			}
 			else

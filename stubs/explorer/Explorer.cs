@@ -297,7 +297,6 @@ namespace InfoSpaceExplorer
                 MessageBox.Show("Cannot find '" + name + "'.", "Explorer", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            if (eaten != IntPtr.Zero) Marshal.FreeCoTaskMem(eaten);
             var attributes = ShellAPIs.SFGAO.FOLDER;
             folder.GetAttributesOf(1, new[] { child }, ref attributes);
             byte[] at = ids.Concat(Bytes(child)).ToArray();

@@ -696,10 +696,8 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 					// This value is a fixed SFGAO mask that is returned for every item found.
 					pdwAttributes[0] = 134217761;
 				}
-				// pchEaten is allocated here and is given the whole input length as a 16-bit
-				// count.
-				pchEaten = Marshal.AllocCoTaskMem(2);
-				Marshal.WriteInt16(pchEaten, (short)pszDisplayName.Length);
+				// pchEaten is given the whole input length as the count of characters eaten.
+				pchEaten = (IntPtr)pszDisplayName.Length;
 
 				ppidl = InfoTreeManager.GetPIDLFromInfoNode(node);
 

@@ -785,6 +785,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
         void IShellView.DestroyViewWindow()
         {
             // Destroy window: clean up        
+            RevokeDragDrop(lvWindow.Handle);
             lvWindow.Hide();
             lvWindow.Dispose();
             lvWindow = null;

@@ -333,9 +333,14 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
         internal uint uiActivate(ActivationStates activationState)
         {
             uiState = activationState;
-            // Any menu installed earlier is detached from the browser before a new one is built.
+            // Any menu installed earlier is detached from the browser, removed and destroyed
+            // before a new one is built.
             if (hMenu != IntPtr.Zero)
+            {
                 iShellBrowser.SetMenuSB(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                iShellBrowser.RemoveMenusSB(hMenu);
+                DestroyMenu(hMenu);
+            }
 
             hMenu = CreateMenu();
             OLEMENUGROUPWIDTHS omw = new OLEMENUGROUPWIDTHS();   // not useful in this application, we are not a OLE server
@@ -797,6 +802,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
             {
                 iShellBrowser.SetMenuSB(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 iShellBrowser.RemoveMenusSB(hMenu);
+                DestroyMenu(hMenu);
                 hMenu = IntPtr.Zero;
             }
 

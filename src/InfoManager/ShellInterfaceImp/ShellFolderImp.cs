@@ -125,10 +125,12 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 			// SHCNE_UPDATEDIR together with SHCNF_FLUSH makes Explorer refresh the folder before
 			// this call returns.
+			IntPtr pidl = InfoTreeManager.GetFullPIDLFromInfoNode(infoFolder);
 			ShellAPIs.SHChangeNotify(ShellAPIs.HChangeNotifyEventID.SHCNE_UPDATEDIR,
 				ShellAPIs.HChangeNotifyFlags.SHCNF_FLUSH,
-				InfoTreeManager.GetFullPIDLFromInfoNode(infoFolder),
+				pidl,
 				IntPtr.Zero);
+			Marshal.FreeCoTaskMem(pidl);
 			
 			// When inProcUpdate is true, every other tree loaded in this process is also saved and
 			// refreshed. This is how other views of the same data pick up a rename.
@@ -151,10 +153,12 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 				}
 				infoTree.IsInitiator = true;
 
+				pidl = InfoTreeManager.GetFullPIDLFromInfoNode(infoTree.Root);
 				ShellAPIs.SHChangeNotify(ShellAPIs.HChangeNotifyEventID.SHCNE_UPDATEDIR,
 					ShellAPIs.HChangeNotifyFlags.SHCNF_FLUSH,
-					InfoTreeManager.GetFullPIDLFromInfoNode(infoTree.Root),
+					pidl,
 					IntPtr.Zero);
+				Marshal.FreeCoTaskMem(pidl);
 			}
 		}
 

@@ -544,7 +544,9 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
             if (node.NodeType == InfoNodeType.InfoFolder)
             {
                 // forces the parent folder to update itself, this is needed.
-                SHChangeNotify(HChangeNotifyEventID.SHCNE_UPDATEDIR, HChangeNotifyFlags.SHCNF_FLUSH, ShellFolderImp.GetFullPIDLFromInfoNode(node.Parent), IntPtr.Zero);
+                IntPtr parent = ShellFolderImp.GetFullPIDLFromInfoNode(node.Parent);
+                SHChangeNotify(HChangeNotifyEventID.SHCNE_UPDATEDIR, HChangeNotifyFlags.SHCNF_FLUSH, parent, IntPtr.Zero);
+                Marshal.FreeCoTaskMem(parent);
             }
             // Both PIDLs built from IDs are freed here once the notices have been sent.
             Marshal.FreeCoTaskMem(item);
@@ -568,7 +570,9 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
             if (node.NodeType == InfoNodeType.InfoFolder)
             {
                 // forces the parent folder to update itself, this is needed.
-                SHChangeNotify(HChangeNotifyEventID.SHCNE_UPDATEDIR, HChangeNotifyFlags.SHCNF_FLUSH, ShellFolderImp.GetFullPIDLFromInfoNode(node.Parent), IntPtr.Zero);
+                IntPtr parent = ShellFolderImp.GetFullPIDLFromInfoNode(node.Parent);
+                SHChangeNotify(HChangeNotifyEventID.SHCNE_UPDATEDIR, HChangeNotifyFlags.SHCNF_FLUSH, parent, IntPtr.Zero);
+                Marshal.FreeCoTaskMem(parent);
             }
             Marshal.FreeCoTaskMem(pNew);
             Marshal.FreeCoTaskMem(pOld);

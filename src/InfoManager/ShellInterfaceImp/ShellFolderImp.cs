@@ -245,7 +245,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 			// get a instance of this shell object
 			IShellFolder driveFolder =  Marshal.GetObjectForIUnknown(driveFolderPtr) as IShellFolder;
-			Marshal.AddRef(driveFolderPtr);
+			Marshal.Release(driveFolderPtr);
 			if ( driveFolder == null) 
 			{	
 				return IntPtr.Zero;
@@ -257,6 +257,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			Marshal.WriteInt16(ptrRootID, 0);
 			Guid pPidlOut = new Guid("40DBB940-530B-4113-BF6E-D11C610AE12F");
 			driveFolder.BindToObject(ptrRootID, IntPtr.Zero, ref pPidlOut, out infoSpaceDrivePidl);
+			Marshal.FreeCoTaskMem(ptrRootID);
 
 			Marshal.FreeCoTaskMem(infoDrivePidl);
 			return infoSpaceDrivePidl;

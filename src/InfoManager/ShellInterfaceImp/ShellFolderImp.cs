@@ -25,6 +25,7 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 
 		internal static IShellFolder iDeskTopFolder = null; 
 		internal static InfoTreeManagerCollection infoTrees;
+		private static readonly object rootInitLock = new object();
 		internal static FileVersionInfo shell32Version;
 		int treeIndex = -1;
 		internal InfoFolder infoFolder;     
@@ -677,8 +678,12 @@ namespace ValleTra.InfoManager.ShellInterfaceImp
 			// should not be called more than once
 			if (this.infoFolder == null)
 			{
-				// Set the static variables or compare
-				if ( this.RootInit(pidl) ) { return (int)ShellAPIs.HResult.NOERROR; 
+				// Set the static variables or compare, one thread at a time, as they are shared by
+				// every Explorer window of the process
+				lock (rootInitLock)
+				{
+					if ( this.RootInit(pidl) ) { return (int)ShellAPIs.HResult.NOERROR; 
+					}
 				}
 
 				return (uint)ShellAPIs.HResult.E_FAIL;	

@@ -131,7 +131,7 @@ namespace InfoSpaceDrive.Tests
 			}
 		}
 
-		/// <summary>o serialized as a tree file holds its tree.</summary>
+		/// <summary>The bytes of o as BinaryFormatter writes them, as a tree file holds its tree.</summary>
 		internal static byte[] Serialized(object o)
 		{
 			MemoryStream ms = new MemoryStream();

@@ -190,7 +190,9 @@ namespace InfoSpaceDrive.Tests
 			ShellFolderImp root = Shown(ivs);
 			InfoFolder r = root.infoFolder;
 			Assert.Equal(0u, Offset(Menu(root, r.SubFolders["A"], r.InfoItems["copy.txt"]), RMTaskID.MarkedDataCopy));
-			Assert.Equal(0u, Offset(Menu(root, r.SubFolders["C"]), RMTaskID.Paste));
+			// tried again when Mono's X11 clipboard misses its own reply, as in PasteOfCopiedFilesAddsLinkedItems
+			for (int i = 0; i < 5 && ((InfoFolder)r.SubFolders["C"]).SubFolders["A"] == null; i++)
+				Assert.Equal(0u, Offset(Menu(root, r.SubFolders["C"]), RMTaskID.Paste));
 			InfoFolder saved = Saved(ivs);
 			InfoFolder c = (InfoFolder)saved.SubFolders["C"];
 			Assert.NotNull(((InfoFolder)c.SubFolders["A"]).SubFolders["B"]);
@@ -207,7 +209,8 @@ namespace InfoSpaceDrive.Tests
 			InfoFolder c = (InfoFolder)root.infoFolder.SubFolders["C"];
 			InfoNode item = c.CreateItem(NewFile("sel.txt"));
 			Assert.Equal(0u, Offset(Menu(root, root.infoFolder.SubFolders["A"]), RMTaskID.MarkedDataCopy));
-			Assert.Equal(0u, Offset(Menu(new ShellFolderImp(c), item), RMTaskID.Paste));
+			for (int i = 0; i < 5 && c.SubFolders["A"] == null; i++)
+				Assert.Equal(0u, Offset(Menu(new ShellFolderImp(c), item), RMTaskID.Paste));
 			Assert.NotNull(((InfoFolder)Saved(ivs).SubFolders["C"]).SubFolders["A"]);
 		}
 

@@ -269,8 +269,10 @@ namespace InfoSpaceDrive.Tests
 		{
 			string file = NewFile("fc.txt");
 			File.WriteAllText(file, "contents");
-			ShellFolderImp root = Host.Open(Win32.PidlOf(Host.NewTree(Dir, file)));
-			IDataObject data = new IDataObjectImp(root.infoFolder, new[] { root.infoFolder.InfoItems["fc.txt"] });
+			string linked = Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName;
+			File.WriteAllText(Path.Combine(linked, "in.txt"), "in");
+			ShellFolderImp root = Host.Open(Win32.PidlOf(Host.NewTree(Dir, file, linked)));
+			IDataObject data = new IDataObjectImp(root.infoFolder, new[] { root.infoFolder.InfoItems["fc.txt"], root.infoFolder.InfoItems[Path.GetFileName(linked)] });
 			ComTypes.FORMATETC format = new ComTypes.FORMATETC();
 			format.cfFormat = (short)IDataObjectImp.iCFFileDescriptorA;
 			format.dwAspect = ComTypes.DVASPECT.DVASPECT_CONTENT;
@@ -278,10 +280,12 @@ namespace InfoSpaceDrive.Tests
 			format.tymed = ComTypes.TYMED.TYMED_HGLOBAL;
 			ComTypes.STGMEDIUM medium;
 			Assert.Equal(0u, data.GetData(ref format, out medium));
-			Assert.Equal("fc.txt", IDataObjectImp.UnPackFGDPtr(medium.unionmember)[0].cFileName);
+			IDataObjectImp.FILEDESCRIPTOR[] described = IDataObjectImp.UnPackFGDPtr(medium.unionmember);
+			// an item linking a directory is described with the directory's files
+			Assert.Contains(Path.Combine(Path.GetFileName(linked), "in.txt"), described.Select(d => d.cFileName));
 
 			format.cfFormat = (short)IDataObjectImp.iCFFileContents;
-			format.lindex = 0;
+			format.lindex = Array.FindIndex(described, d => d.cFileName == "fc.txt");
 			format.tymed = ComTypes.TYMED.TYMED_ISTREAM;
 			Assert.Equal(0u, data.GetData(ref format, out medium));
 			ComTypes.IStream stream = (ComTypes.IStream)Marshal.GetObjectForIUnknown(medium.unionmember);
@@ -290,23 +294,6 @@ namespace InfoSpaceDrive.Tests
 			stream.Read(buffer, buffer.Length, read);
 			Assert.Equal("contents", Encoding.ASCII.GetString(buffer, 0, Marshal.ReadInt32(read)));
 			Marshal.FreeHGlobal(read);
-		}
-
-		[Fact]
-		public void AnItemLinkingADirectoryIsDescribedWithTheDirectorysFiles()
-		{
-			string linked = Directory.CreateDirectory(Path.Combine(Dir, Guid.NewGuid().ToString("N"))).FullName;
-			File.WriteAllText(Path.Combine(linked, "in.txt"), "in");
-			ShellFolderImp root = Host.Open(Win32.PidlOf(Host.NewTree(Dir, linked)));
-			IDataObject data = new IDataObjectImp(root.infoFolder, new[] { root.infoFolder.InfoItems[Path.GetFileName(linked)] });
-			ComTypes.FORMATETC format = new ComTypes.FORMATETC();
-			format.cfFormat = (short)IDataObjectImp.iCFFileDescriptorA;
-			format.dwAspect = ComTypes.DVASPECT.DVASPECT_CONTENT;
-			format.lindex = -1;
-			format.tymed = ComTypes.TYMED.TYMED_HGLOBAL;
-			ComTypes.STGMEDIUM medium;
-			Assert.Equal(0u, data.GetData(ref format, out medium));
-			Assert.Equal(Path.Combine(Path.GetFileName(linked), "in.txt"), IDataObjectImp.UnPackFGDPtr(medium.unionmember)[0].cFileName);
 		}
 
 		[Fact]

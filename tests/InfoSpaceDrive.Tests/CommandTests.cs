@@ -53,6 +53,20 @@ namespace InfoSpaceDrive.Tests
 			return Host.Invoke(menu, (IntPtr)(uint)id);
 		}
 
+		// Mono's X11 clipboard now and then misses its own reply (another thread's message loop takes the
+		// X event): it gives no data, or fails inside, and the paste is tried again as a user would
+		static void Paste(Func<IContextMenu> menu, Func<bool> done)
+		{
+			for (int i = 0; i < 5 && !done(); i++)
+				try
+				{
+					Assert.Equal(0u, Offset(menu(), RMTaskID.Paste));
+				}
+				catch (IndexOutOfRangeException e) when (e.StackTrace.Contains("XplatUIX11"))
+				{
+				}
+		}
+
 		static InfoFolder Saved(string ivs)
 		{
 			InfoTreeManager tm = new InfoTreeManager(ivs);
@@ -190,9 +204,7 @@ namespace InfoSpaceDrive.Tests
 			ShellFolderImp root = Shown(ivs);
 			InfoFolder r = root.infoFolder;
 			Assert.Equal(0u, Offset(Menu(root, r.SubFolders["A"], r.InfoItems["copy.txt"]), RMTaskID.MarkedDataCopy));
-			// tried again when Mono's X11 clipboard misses its own reply, as in PasteOfCopiedFilesAddsLinkedItems
-			for (int i = 0; i < 5 && ((InfoFolder)r.SubFolders["C"]).SubFolders["A"] == null; i++)
-				Assert.Equal(0u, Offset(Menu(root, r.SubFolders["C"]), RMTaskID.Paste));
+			Paste(() => Menu(root, r.SubFolders["C"]), () => ((InfoFolder)r.SubFolders["C"]).SubFolders["A"] != null);
 			InfoFolder saved = Saved(ivs);
 			InfoFolder c = (InfoFolder)saved.SubFolders["C"];
 			Assert.NotNull(((InfoFolder)c.SubFolders["A"]).SubFolders["B"]);
@@ -209,8 +221,7 @@ namespace InfoSpaceDrive.Tests
 			InfoFolder c = (InfoFolder)root.infoFolder.SubFolders["C"];
 			InfoNode item = c.CreateItem(NewFile("sel.txt"));
 			Assert.Equal(0u, Offset(Menu(root, root.infoFolder.SubFolders["A"]), RMTaskID.MarkedDataCopy));
-			for (int i = 0; i < 5 && c.SubFolders["A"] == null; i++)
-				Assert.Equal(0u, Offset(Menu(new ShellFolderImp(c), item), RMTaskID.Paste));
+			Paste(() => Menu(new ShellFolderImp(c), item), () => c.SubFolders["A"] != null);
 			Assert.NotNull(((InfoFolder)Saved(ivs).SubFolders["C"]).SubFolders["A"]);
 		}
 
@@ -231,10 +242,7 @@ namespace InfoSpaceDrive.Tests
 			string ivs = Host.NewTree(Dir);
 			ShellFolderImp root = Shown(ivs);
 			Host.Run(() => Clipboard.SetData(DataFormats.FileDrop, new[] { f1, f2 }));
-			// Mono's X11 clipboard now and then misses its own reply (another thread's message loop takes
-			// the X event) and gives no data: the paste then adds nothing, and is tried again as a user would
-			for (int i = 0; i < 5 && root.infoFolder.InfoItems.Count == 0; i++)
-				Assert.Equal(0u, Offset(Menu(root), RMTaskID.Paste));
+			Paste(() => Menu(root), () => root.infoFolder.InfoItems.Count > 0);
 			InfoFolder saved = Saved(ivs);
 			Assert.Equal(f1, ((InfoItem)saved.InfoItems["p1.txt"]).Data.Path);
 			Assert.Equal(f2, ((InfoItem)saved.InfoItems["p2.txt"]).Data.Path);
